@@ -29,6 +29,34 @@ namespace OutwardFSR
             return _fsr4Prepare;
         }
 
+        private static bool _depthStabAttempted, _bloomStabAttempted;
+        private static ComputeShader _depthStab, _bloomStab;
+
+        /// <summary>Depth stabilisation of the full-resolution depth ("Stable sky edges").</summary>
+        public static ComputeShader GetDepthStab()
+        {
+            return LoadOnce("outwardfsr_depth_stab", ref _depthStabAttempted, ref _depthStab);
+        }
+
+        /// <summary>Temporal blend of the bloom result ("Stable bloom").</summary>
+        public static ComputeShader GetBloomStab()
+        {
+            return LoadOnce("outwardfsr_bloom_stab", ref _bloomStabAttempted, ref _bloomStab);
+        }
+
+        // Come GetFsr4Prepare: un solo tentativo per shader, dal bundle caricato da Get().
+        private static ComputeShader LoadOnce(string name, ref bool attempted, ref ComputeShader shader)
+        {
+            if (attempted) return shader;
+            Get();
+            attempted = true;
+            if (_bundle == null) return null;
+            shader = _bundle.LoadAsset<ComputeShader>(name);
+            if (shader == null)
+                Plugin.Log.LogWarning("Shader '" + name + "' non presente nel bundle (ricompila il bundle shader).");
+            return shader;
+        }
+
         public static Fsr3UpscalerShaders Get()
         {
             // Only one attempt; after a failure this keeps returning null without retrying.

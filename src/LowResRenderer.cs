@@ -371,7 +371,7 @@ namespace OutwardFSR
             var cId = new RenderTargetIdentifier(_lowRes);
             desc.Color = new ResourceView(cId, RenderTextureSubElement.Default);
             // Profondità: in risoluzione di render
-            if (_depthSource != DepthSource.DepthTexture)
+            if (_depthSource != DepthSource.CameraDepthTexture)
             {
                 var dId = new RenderTargetIdentifier(BuiltinRenderTextureType.CameraTarget);
                 desc.Depth = new ResourceView(dId, RenderTextureSubElement.Depth);
@@ -471,7 +471,7 @@ namespace OutwardFSR
         private void AddPrepareDispatch(CommandBuffer cb)
         {
             int w = _renderSize.x, h = _renderSize.y;
-            var depthId = _depthSource == DepthSource.DepthTexture
+            var depthId = _depthSource == DepthSource.CameraDepthTexture
                 ? new RenderTargetIdentifier(BuiltinRenderTextureType.ResolvedDepth)
                 : new RenderTargetIdentifier(BuiltinRenderTextureType.CameraTarget);
 
