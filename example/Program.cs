@@ -160,9 +160,13 @@ namespace OutwardFSR.Example
                 switch (words[0])
                 {
                     case "frames":
-                        for (int i = int.Parse(arg); i > 0; i--)
+                        // At the game's pace, so that its own threads (the capture's saver) keep up.
+                        var clock = System.Diagnostics.Stopwatch.StartNew();
+                        for (int i = 1; i <= int.Parse(arg); i++)
                         {
                             EngineHost.RunFrame();
+                            int ahead = (int)(i * EngineHost.TimeStep * 1000f - clock.ElapsedMilliseconds);
+                            if (ahead > 0) System.Threading.Thread.Sleep(ahead);
                             if (EngineHost.GuiText == shown) continue;
                             shown = EngineHost.GuiText;
                             Console.WriteLine("[screen, frame " + Time.frameCount + "]"

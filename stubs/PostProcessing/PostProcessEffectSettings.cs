@@ -36,13 +36,9 @@ namespace UnityEngine.Rendering.PostProcessing
         }
     }
 
-    public sealed class BoolParameter : ParameterOverride<bool>
-    {
-    }
+    public sealed class BoolParameter : ParameterOverride<bool> { }
 
-    public sealed class FloatParameter : ParameterOverride<float>
-    {
-    }
+    public sealed class FloatParameter : ParameterOverride<float> { }
 
     public enum EyeAdaptation
     {
@@ -65,17 +61,11 @@ namespace UnityEngine.Rendering.PostProcessing
         Custom
     }
 
-    public sealed class EyeAdaptationParameter : ParameterOverride<EyeAdaptation>
-    {
-    }
+    public sealed class EyeAdaptationParameter : ParameterOverride<EyeAdaptation> { }
 
-    public sealed class GradingModeParameter : ParameterOverride<GradingMode>
-    {
-    }
+    public sealed class GradingModeParameter : ParameterOverride<GradingMode> { }
 
-    public sealed class TonemapperParameter : ParameterOverride<Tonemapper>
-    {
-    }
+    public sealed class TonemapperParameter : ParameterOverride<Tonemapper> { }
 
     /// <summary>
     /// The settings of one effect, in a profile or in a layer. Its parameters are its public
@@ -142,35 +132,19 @@ namespace UnityEngine.Rendering.PostProcessing
     }
 
     // Effects that the plugin only switches on or off.
-    public sealed class Vignette : PostProcessEffectSettings
-    {
-    }
+    public sealed class Vignette : PostProcessEffectSettings { }
 
-    public sealed class ChromaticAberration : PostProcessEffectSettings
-    {
-    }
+    public sealed class ChromaticAberration : PostProcessEffectSettings { }
 
-    public sealed class Grain : PostProcessEffectSettings
-    {
-    }
+    public sealed class Grain : PostProcessEffectSettings { }
 
-    public sealed class LensDistortion : PostProcessEffectSettings
-    {
-    }
+    public sealed class LensDistortion : PostProcessEffectSettings { }
 
-    public sealed class AmbientOcclusion : PostProcessEffectSettings
-    {
-    }
+    public sealed class AmbientOcclusion : PostProcessEffectSettings { }
 
-    public sealed class ScreenSpaceReflections : PostProcessEffectSettings
-    {
-    }
+    public sealed class ScreenSpaceReflections : PostProcessEffectSettings { }
 
-    public sealed class MotionBlur : PostProcessEffectSettings
-    {
-    }
+    public sealed class MotionBlur : PostProcessEffectSettings { }
 
-    public sealed class DepthOfField : PostProcessEffectSettings
-    {
-    }
+    public sealed class DepthOfField : PostProcessEffectSettings { }
 }

@@ -148,7 +148,9 @@ namespace UnityEngine.Rendering.PostProcessing
             for (int i = 0; i < Levels; i++)
             {
                 cmd.GetTemporaryRT(IdDown[i], Mathf.Max(1, w), Mathf.Max(1, h), 0, FilterMode.Bilinear, RenderTextureFormat.DefaultHDR);
-                cmd.GetTemporaryRT(IdUp[i], Mathf.Max(1, w), Mathf.Max(1, h), 0, FilterMode.Bilinear, RenderTextureFormat.DefaultHDR);
+                // The smallest level needs no up-sampled copy: the way up starts from it.
+                if (i < Levels - 1)
+                    cmd.GetTemporaryRT(IdUp[i], Mathf.Max(1, w), Mathf.Max(1, h), 0, FilterMode.Bilinear, RenderTextureFormat.DefaultHDR);
                 cmd.Blit(last, IdDown[i]);
                 last = IdDown[i];
                 w /= 2;
@@ -168,7 +170,7 @@ namespace UnityEngine.Rendering.PostProcessing
             for (int i = 0; i < Levels; i++)
             {
                 cmd.ReleaseTemporaryRT(IdDown[i]);
-                cmd.ReleaseTemporaryRT(IdUp[i]);
+                if (i < Levels - 1) cmd.ReleaseTemporaryRT(IdUp[i]);
             }
         }
     }
@@ -243,24 +245,6 @@ namespace UnityEngine.Rendering.PostProcessing
             s.enabled.Override(true);
             settings.Add(s);
             return s;
-        }
-
-        public T GetSetting<T>() where T : PostProcessEffectSettings
-        {
-            T s;
-            TryGetSettings(out s);
-            return s;
-        }
-
-        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
-        {
-            outSetting = settings.OfType<T>().FirstOrDefault();
-            return outSetting != null;
-        }
-
-        public bool HasSettings<T>() where T : PostProcessEffectSettings
-        {
-            return settings.OfType<T>().Any();
         }
     }
 

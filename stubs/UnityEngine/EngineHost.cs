@@ -54,8 +54,6 @@ namespace UnityEngine
             public object Wait;
             /// <summary>Frame of the last yield.</summary>
             public int Frame;
-            /// <summary>End of a WaitForSeconds.</summary>
-            public float Until;
             public Coroutine Handle;
         }
 
@@ -84,16 +82,6 @@ namespace UnityEngine
         public static void LoadScene(string name)
         {
             SceneManager.Load(name);
-        }
-
-        /// <summary>
-        /// Destroys every live object at once, as before a new scene.
-        /// </summary>
-        public static void DestroyAll()
-        {
-            foreach (Object o in Object.Live.ToArray()) Object.DestroyImmediate(o);
-            PendingDestroy.Clear();
-            s_Routines.Clear();
         }
 
         public static void RunFrames(int count)
@@ -342,8 +330,6 @@ namespace UnityEngine
             }
             r.Wait = r.Body.Current;
             r.Frame = FrameCount;
-            var seconds = r.Wait as WaitForSeconds;
-            if (seconds != null) r.Until = Now + seconds.Seconds;
             return true;
         }
 
@@ -363,7 +349,6 @@ namespace UnityEngine
                 }
                 if ((r.Wait is WaitForEndOfFrame) != endOfFrame) continue;
                 if (!endOfFrame && r.Frame >= FrameCount) continue;
-                if (r.Wait is WaitForSeconds && Now < r.Until) continue;
                 var inner = r.Wait as Coroutine;
                 if (inner != null && !inner.Done) continue;
                 Step(r);
@@ -390,19 +375,6 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
-    }
-
-    /// <summary>
-    /// Waits for this much time of the frame loop.
-    /// </summary>
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
     }
 
     /// <summary>
