@@ -143,24 +143,6 @@ namespace UnityEngine
         public override string ToString() { return "(" + m_X + ", " + m_Y + ")"; }
     }
 
-    public struct Quaternion
-    {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
-
-        public Quaternion(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
-
-        public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
-    }
-
     /// <summary>
     /// Column-major 4x4 matrix: mRC is row R, column C.
     /// </summary>
