@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using Object = UnityEngine.Object;
@@ -144,12 +145,16 @@ namespace OutwardFSR.Example
         }
 
         /// <summary>
-        /// Reads commands until "quit" or the end of input, then destroys the plugin's object.
+        /// Installs when the game folder has no plugin or another build of it, starts, reads
+        /// commands until "quit" or the end of input, then destroys the plugin's object.
         /// </summary>
         public static void Main(string[] args)
         {
             string game = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
-            Install(game);
+            string installed = Path.Combine(PluginDir(game), "OutwardFSR.dll");
+            string built = Path.Combine(AppContext.BaseDirectory, "install", "OutwardFSR", "OutwardFSR.dll");
+            if (!File.Exists(installed) || !File.ReadAllBytes(installed).SequenceEqual(File.ReadAllBytes(built)))
+                Install(game);
             Start(game);
             string shown = "";
             string line;
@@ -160,9 +165,10 @@ namespace OutwardFSR.Example
                 switch (words[0])
                 {
                     case "frames":
+                        if (!int.TryParse(arg, out int count)) goto default;
                         // At the game's pace, so that its own threads (the capture's saver) keep up.
                         var clock = System.Diagnostics.Stopwatch.StartNew();
-                        for (int i = 1; i <= int.Parse(arg); i++)
+                        for (int i = 1; i <= count; i++)
                         {
                             EngineHost.RunFrame();
                             int ahead = (int)(i * EngineHost.TimeStep * 1000f - clock.ElapsedMilliseconds);
@@ -174,19 +180,39 @@ namespace OutwardFSR.Example
                         }
                         break;
                     case "key":
-                        EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true));
+                        if (!Enum.TryParse(arg, true, out KeyCode key)) goto default;
+                        EngineHost.PressKey(key);
                         break;
                     case "click":
                         EngineHost.Click(arg);
                         break;
                     case "screen":
                         string[] size = arg.Split('x');
-                        EngineHost.SetScreen(int.Parse(size[0]), int.Parse(size[1]));
+                        if (size.Length != 2 || !int.TryParse(size[0], out int width) || !int.TryParse(size[1], out int height))
+                            goto default;
+                        EngineHost.SetScreen(width, height);
+                        break;
+                    case "set":
+                        // The settings window's edit: the entry takes the text, saves and raises SettingChanged.
+                        string[] pair = arg.Split(new[] { '=' }, 2);
+                        if (pair.Length != 2) goto default;
+                        ConfigEntryBase entry = Chainloader.PluginInfos.Values.Where(p => p.Instance != null)
+                            .SelectMany(p => p.Instance.Config).Select(kv => kv.Value)
+                            .FirstOrDefault(e => e.Definition.Key == pair[0].Trim());
+                        if (entry == null) Console.WriteLine("No loaded plugin has a setting named '" + pair[0].Trim() + "'");
+                        else entry.SetSerializedValue(pair[1].Trim());
+                        break;
+                    case "scene":
+                        // A single-mode load: the scene's objects go, the scene is built anew, then sceneLoaded.
+                        EngineHost.UnloadScene();
+                        BuildScene();
+                        EngineHost.LoadScene(arg);
                         break;
                     case "":
                         break;
                     default:
-                        Console.WriteLine("Unknown command: " + line + " (frames N, key NAME, click TEXT, screen WxH, quit)");
+                        Console.WriteLine("Not understood: " + line + " (frames N, key NAME, click TEXT, screen WxH, "
+                            + "set KEY = VALUE, scene NAME, quit)");
                         break;
                 }
             }

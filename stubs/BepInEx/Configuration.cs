@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
@@ -234,6 +235,8 @@ namespace BepInEx.Configuration
     /// </summary>
     public abstract class ConfigEntryBase
     {
+        private static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
+
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
             object defaultValue, ConfigDescription configDescription)
         {
@@ -258,7 +261,8 @@ namespace BepInEx.Configuration
         public string GetSerializedValue() { return ConfigFile.ToText(BoxedValue); }
 
         /// <summary>
-        /// Text that does not parse leaves the value as it is (the default, when read from the file).
+        /// Text that does not parse leaves the value as it is (the default, when read from the file),
+        /// with a warning.
         /// </summary>
         public void SetSerializedValue(string value)
         {
@@ -267,8 +271,9 @@ namespace BepInEx.Configuration
             {
                 parsed = ConfigFile.FromText(value, SettingType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.LogWarning($"Setting \"{Definition.Key}\" keeps its value: \"{value}\" does not parse ({e.Message})");
                 return;
             }
             BoxedValue = parsed;

@@ -79,6 +79,20 @@ namespace UnityEngine
             s_PendingClicks.Add(label);
         }
 
+        /// <summary>
+        /// The first half of a single-mode scene load: every root game object not kept with
+        /// DontDestroyOnLoad is destroyed, with its children.
+        /// </summary>
+        public static void UnloadScene()
+        {
+            foreach (Object o in Object.Live.ToArray())
+            {
+                var go = o as GameObject;
+                if (go != null && !go.IsDestroyed && go.transform.parent == null && !go.KeptOnLoad)
+                    Object.DestroyImmediate(go);
+            }
+        }
+
         public static void LoadScene(string name)
         {
             SceneManager.Load(name);

@@ -31,6 +31,10 @@ namespace UnityEngine
         /// Set by Destroy: the object goes at the end of the frame.
         /// </summary>
         internal bool DestroyPending;
+        /// <summary>
+        /// Set by DontDestroyOnLoad: EngineHost.UnloadScene leaves the object.
+        /// </summary>
+        internal bool KeptOnLoad;
 
         public Object()
         {
@@ -68,10 +72,7 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        /// <summary>
-        /// Scene loads destroy nothing in the stand-in, so there is nothing to keep.
-        /// </summary>
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target) { target.KeptOnLoad = true; }
 
         /// <summary>
         /// Components of the type on active game objects, enabled or not.
