@@ -625,6 +625,9 @@ namespace OutwardFSR
                 // HDR and auto exposure are used only when post effects run later at full
                 // resolution, because the color reaching FSR is then unprocessed HDR.
                 var flags = _postFx != null ? (Fsr3Upscaler.InitializationFlags.EnableHighDynamicRange | Fsr3Upscaler.InitializationFlags.EnableAutoExposure) : (Fsr3Upscaler.InitializationFlags)0;
+                // Reversed-Z platforms dispatch with near and far swapped, so the context reads
+                // depth as inverted.
+                if (UnityEngine.SystemInfo.usesReversedZBuffer) flags |= Fsr3Upscaler.InitializationFlags.EnableDepthInverted;
                 _context = Fsr3Upscaler.CreateContext(display, render, FsrShaders.Get(), flags);
                 if (_postFx != null && _postFx.HasMovedEffects)
                 {

@@ -352,6 +352,7 @@ namespace OutwardFSR
             // RGBAFloat in linear space keeps values above 1 as they were written, so the logged
             // peak is the real value.
             var tex = new Texture2D(_rt.width, _rt.height, TextureFormat.RGBAFloat, false, true);
+            Texture2D visTex = null;
             try
             {
                 // ReadPixels reads from the active render texture; the previous one is put back in
@@ -372,13 +373,12 @@ namespace OutwardFSR
                     float vis = v > 0f ? Mathf.Clamp01(0.25f + v) : 0f;
                     px[i] = new Color(vis, vis * 0.5f, 0f, 1f);
                 }
-                var visTex = new Texture2D(_rt.width, _rt.height, TextureFormat.RGBA32, false);
+                visTex = new Texture2D(_rt.width, _rt.height, TextureFormat.RGBA32, false);
                 visTex.SetPixels(px);
                 visTex.Apply();
                 System.IO.File.WriteAllBytes(
                     System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "OutwardFSR_mask.png"),
                     visTex.EncodeToPNG());
-                UnityEngine.Object.Destroy(visTex);
                 Plugin.Log.LogInfo(string.Format(
                     "Maschera particelle salvata in OutwardFSR_mask.png: {0} pixel accesi su {1}, valore massimo {2:F2}",
                     lit, px.Length, peak));
@@ -391,6 +391,7 @@ namespace OutwardFSR
             {
                 RenderTexture.active = prev;
                 UnityEngine.Object.Destroy(tex);
+                if (visTex != null) UnityEngine.Object.Destroy(visTex);
             }
         }
 

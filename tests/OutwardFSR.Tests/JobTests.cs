@@ -165,11 +165,12 @@ namespace OutwardFSR.Tests
             Assert.Contains("ffx_fsr3upscaler_tcr_autogen_pass", Game.FsrPasses());
             Assert.Contains(Game.Commands(Game.Camera, CameraEvent.BeforeForwardAlpha), c => c.Name == "Blit");
 
-            Assert.Equal((Fsr3Upscaler.InitializationFlags)0, Game.FsrFlags());
+            // Direct3D 11 has a reversed depth buffer.
+            Assert.Equal(Fsr3Upscaler.InitializationFlags.EnableDepthInverted, Game.FsrFlags());
             Plugin.FullResPostFx.Value = true;
             Game.Frames(2);
-            Assert.Equal(Fsr3Upscaler.InitializationFlags.EnableHighDynamicRange | Fsr3Upscaler.InitializationFlags.EnableAutoExposure,
-                Game.FsrFlags());
+            Assert.Equal(Fsr3Upscaler.InitializationFlags.EnableHighDynamicRange | Fsr3Upscaler.InitializationFlags.EnableAutoExposure |
+                Fsr3Upscaler.InitializationFlags.EnableDepthInverted, Game.FsrFlags());
         }
 
         [Fact]
