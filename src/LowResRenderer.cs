@@ -744,8 +744,8 @@ namespace OutwardFSR
             tex.ReadPixels(new Rect(0, 0, tmp.width, tmp.height), 0, 0); tex.Apply();
             RenderTexture.active = prev; RenderTexture.ReleaseTemporary(tmp);
             string path = Path.Combine(BepInEx.Paths.BepInExRootPath, fileName);
-            File.WriteAllBytes(path, tex.EncodeToPNG());
-            Destroy(tex);
+            try { File.WriteAllBytes(path, tex.EncodeToPNG()); }
+            finally { Destroy(tex); }
             Plugin.Log.LogInfo("Immagine salvata in " + path);
         }
 
