@@ -131,7 +131,7 @@ namespace OutwardFSR
                     // Squared distances: 8 m gives 64 and 40 m gives 1600, which is MaxDistance
                     // squared. Near characters are skipped here because they are collected every
                     // frame below, and keeping both would draw them twice.
-                    if (dist <= NearDistance * NearDistance || dist > 1600f) continue;
+                    if (dist <= NearDistance * NearDistance || dist > MaxDistance * MaxDistance) continue;
                     Collect(c, FarParts, FarTrails, FarEmissive);
                 }
                 Prune();
@@ -202,9 +202,9 @@ namespace OutwardFSR
             {
                 // Camera.onPreRender fires for every camera. A camera other than the active
                 // low-resolution one, or either option turned off, loses the buffer if it held it.
-                LowResRenderer sinter = LowResController.Active;
+                LowResRenderer active = LowResController.Active;
                 // only the low-resolution camera gets the buffer
-                if (sinter == null || sinter.gameObject != cam.gameObject
+                if (active == null || active.gameObject != cam.gameObject
                     || !Plugin.BloomStab.Value || !Plugin.BloomParticles.Value)
                 {
                     if (cam == _attached) Detach();
