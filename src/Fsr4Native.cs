@@ -207,7 +207,7 @@ namespace OutwardFSR
             if (!Failed && OFSR4_GetStatus() < 0)
             {
                 Failed = true;
-                Plugin.Log.LogError("FSR 4 non disponibile (codice " + Fsr4Native.OFSR4_GetStatus()
+                Plugin.Log.LogError("FSR 4 non disponibile (codice " + OFSR4_GetStatus()
                     + "): torno a FSR 3.1.");
             }
         }

@@ -557,7 +557,7 @@ namespace OutwardFSR
             _resetHistory = false;
             // The parameters are handed to the native plugin, which runs them on the render thread
             // when this buffer executes.
-            _fsrCb.IssuePluginEventAndData(Fsr4Native.EventFunc, 1, Fsr4Native.Push(ref p));
+            _fsrCb.IssuePluginEventAndData(Fsr4Native.EventFunc, Fsr4Native.EventFrame, Fsr4Native.Push(ref p));
             _fsrCb.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
             FsrDispatchCount++;
         }
@@ -584,8 +584,8 @@ namespace OutwardFSR
                 var prev = RenderTexture.active; RenderTexture.active = _fsr4NoDepth; GL.Clear(false, true, Color.clear); RenderTexture.active = prev;
             }
             _fsr4Motion = NewRT("OutwardFSR4_Motion", render.x, render.y, RenderTextureFormat.RGHalf, true);
-            int flags = UnityEngine.SystemInfo.usesReversedZBuffer ? 8 : 0;
-            if (_postFx != null) flags |= 32 | 1;
+            int flags = UnityEngine.SystemInfo.usesReversedZBuffer ? Fsr4Native.FlagDepthInverted : 0;
+            if (_postFx != null) flags |= Fsr4Native.FlagAutoExposure | Fsr4Native.FlagHdr;
             _fsr4Params = new Fsr4Native.FrameParams
             {
                 Color = _lowRes.GetNativeTexturePtr(),
@@ -789,7 +789,7 @@ namespace OutwardFSR
             _opaqueCb?.Release(); _opaqueCb = null;
             MipBias.Remove();
             // The native teardown event is issued before the textures it was given are destroyed.
-            if (_useFsr4) GL.IssuePluginEvent(Fsr4Native.EventFunc, 2);
+            if (_useFsr4) GL.IssuePluginEvent(Fsr4Native.EventFunc, Fsr4Native.EventRelease);
             DestroyFsr();
             ReleaseTexture();
             if (_presenter != null) Destroy(_presenter.gameObject);
