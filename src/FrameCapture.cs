@@ -157,7 +157,7 @@ namespace OutwardFSR
             // Metadati di ricostruzione
             string info =
                 $"width={w}\nheight={h}\nformat=RGBA8\nframes={FrameCount}\nfailed={failed}\n" +
-                $"status={status}\nversion=1.0.6\n" +
+                $"status={status}\nversion={Plugin.Version}\n" +
                 $"upscaler={Plugin.Upscaler.Value}\nquality={Plugin.FsrQuality.Value}\n" +
                 $"fullres_post={Plugin.FullResPostFx.Value}\nstable_bloom={Plugin.BloomStab.Value}\nbloom_particles={Plugin.BloomParticles.Value}\nmip_bias={Plugin.MipBiasSetting.Value}\n" +
                 $"reactive={Plugin.FsrReactive.Value}\nfsr4_depth={Plugin.Fsr4UseDepth.Value}\nstable_sky_edges={Plugin.AtmosphereStab.Value}\nsharpen={Plugin.FsrSharpen.Value}\nsharpness={Plugin.FsrSharpness.Value}\n" +
