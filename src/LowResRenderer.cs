@@ -367,55 +367,48 @@ namespace OutwardFSR
             if (_postFx != null && _postFx.HasMovedEffects && _fsr4Depth != null)
                 AddPrepareDispatch(_fsrCb);
 
-            var desc = _desc;
-            var cId = new RenderTargetIdentifier(_lowRes);
-            desc.Color = new ResourceView(cId, RenderTextureSubElement.Default);
+            _desc.Color = new ResourceView(new RenderTargetIdentifier(_lowRes), RenderTextureSubElement.Default);
             // Profondità: in risoluzione di render
             if (_depthSource != DepthSource.CameraDepthTexture)
             {
-                var dId = new RenderTargetIdentifier(BuiltinRenderTextureType.CameraTarget);
-                desc.Depth = new ResourceView(dId, RenderTextureSubElement.Depth);
+                _desc.Depth = new ResourceView(new RenderTargetIdentifier(BuiltinRenderTextureType.CameraTarget), RenderTextureSubElement.Depth);
             }
             else
             {
-                var dId = new RenderTargetIdentifier(BuiltinRenderTextureType.Depth);
-                desc.Depth = new ResourceView(dId, RenderTextureSubElement.Depth);
+                _desc.Depth = new ResourceView(new RenderTargetIdentifier(BuiltinRenderTextureType.Depth), RenderTextureSubElement.Depth);
             }
 
-            var mId = new RenderTargetIdentifier(BuiltinRenderTextureType.MotionVectors);
-            desc.MotionVectors = new ResourceView(mId, RenderTextureSubElement.Default);
+            _desc.MotionVectors = new ResourceView(new RenderTargetIdentifier(BuiltinRenderTextureType.MotionVectors), RenderTextureSubElement.Default);
             // Niente esposizione/reattività né trasparenza nel percorso semplice
-            desc.Exposure = ResourceView.Unassigned;
+            _desc.Exposure = ResourceView.Unassigned;
             _desc.Reactive = ResourceView.Unassigned;
             _desc.TransparencyAndComposition = ResourceView.Unassigned;
 
             // Output upscaled
-            var oId = new RenderTargetIdentifier(_upscaled);
-            desc.Output = new ResourceView(oId, RenderTextureSubElement.Default);
+            _desc.Output = new ResourceView(new RenderTargetIdentifier(_upscaled), RenderTextureSubElement.Default);
 
-            desc.PreExposure = 1f;
-            desc.EnableSharpening = Plugin.FsrSharpen.Value;
-            desc.Sharpness = Mathf.Clamp01(Plugin.FsrSharpness.Value);
+            _desc.PreExposure = 1f;
+            _desc.EnableSharpening = Plugin.FsrSharpen.Value;
+            _desc.Sharpness = Mathf.Clamp01(Plugin.FsrSharpness.Value);
             // Unity motion vectors are in UV units. Scaling by the negated render size turns them
             // into render pixels, so 1280x720 gives (-1280, -720).
-            desc.MotionVectorScale = new Vector2(-_renderSize.x, -_renderSize.y);
-            desc.RenderSize = _renderSize;
-            desc.UpscaleSize = _displaySize;
-            desc.FrameTimeDelta = UnityEngine.Time.unscaledDeltaTime;
-            desc.CameraNear = _cam.nearClipPlane;
-            desc.CameraFar = _cam.farClipPlane;
-            desc.CameraFovAngleVertical = _cam.fieldOfView * Mathf.Deg2Rad;
-            desc.ViewSpaceToMetersFactor = 1f;
-            desc.VelocityFactor = 1f;
-            desc.Reset = _resetHistory;
-            desc.Flags = Plugin.FsrDebugView.Value ? Fsr3Upscaler.DispatchFlags.DrawDebugView : 0;
+            _desc.MotionVectorScale = new Vector2(-_renderSize.x, -_renderSize.y);
+            _desc.RenderSize = _renderSize;
+            _desc.UpscaleSize = _displaySize;
+            _desc.FrameTimeDelta = UnityEngine.Time.unscaledDeltaTime;
+            _desc.CameraNear = _cam.nearClipPlane;
+            _desc.CameraFar = _cam.farClipPlane;
+            _desc.CameraFovAngleVertical = _cam.fieldOfView * Mathf.Deg2Rad;
+            _desc.ViewSpaceToMetersFactor = 1f;
+            _desc.VelocityFactor = 1f;
+            _desc.Reset = _resetHistory;
+            _desc.Flags = Plugin.FsrDebugView.Value ? Fsr3Upscaler.DispatchFlags.DrawDebugView : 0;
 
             // Auto reactive is enabled only if the opaque-only copy exists.
             _desc.EnableAutoReactive = Plugin.FsrAutoTcr.Value && _colorOpaque != null;
             if (_desc.EnableAutoReactive)
             {
-                var oId2 = new RenderTargetIdentifier(_colorOpaque);
-                _desc.ColorOpaqueOnly = new ResourceView(oId2, RenderTextureSubElement.Default);
+                _desc.ColorOpaqueOnly = new ResourceView(new RenderTargetIdentifier(_colorOpaque), RenderTextureSubElement.Default);
                 _desc.AutoTcThreshold = 0.05f;
                 _desc.AutoTcScale = 1f;
                 _desc.AutoReactiveScale = 5f;
@@ -439,26 +432,21 @@ namespace OutwardFSR
                 // and released right after Dispatch.
                 _fsrCb.GetTemporaryRT(Fsr3ShaderIDs.UavAutoReactive, _renderSize.x, _renderSize.y, 0, FilterMode.Point,
                     GraphicsFormat.R8_UNorm, 1, true);
-                var genDesc = _genDesc;
-                var oId3 = new RenderTargetIdentifier(_colorOpaque);
-                genDesc.ColorOpaqueOnly = new ResourceView(oId3, RenderTextureSubElement.Default);
-                var oId4 = new RenderTargetIdentifier(_lowRes);
-                genDesc.ColorPreUpscale = new ResourceView(oId4, RenderTextureSubElement.Default);
-                var oId5 = new RenderTargetIdentifier(Fsr3ShaderIDs.UavAutoReactive);
-                genDesc.OutReactive = new ResourceView(oId5, RenderTextureSubElement.Default);
-                genDesc.RenderSize = _renderSize;
-                genDesc.Scale = 0.5f;
-                genDesc.CutoffThreshold = 0.2f;
-                genDesc.BinaryValue = 0.9f;
-                genDesc.Flags = Fsr3Upscaler.GenerateReactiveFlags.ApplyTonemap
+                _genDesc.ColorOpaqueOnly = new ResourceView(new RenderTargetIdentifier(_colorOpaque), RenderTextureSubElement.Default);
+                _genDesc.ColorPreUpscale = new ResourceView(new RenderTargetIdentifier(_lowRes), RenderTextureSubElement.Default);
+                _genDesc.OutReactive = new ResourceView(new RenderTargetIdentifier(Fsr3ShaderIDs.UavAutoReactive), RenderTextureSubElement.Default);
+                _genDesc.RenderSize = _renderSize;
+                _genDesc.Scale = 0.5f;
+                _genDesc.CutoffThreshold = 0.2f;
+                _genDesc.BinaryValue = 0.9f;
+                _genDesc.Flags = Fsr3Upscaler.GenerateReactiveFlags.ApplyTonemap
                     | Fsr3Upscaler.GenerateReactiveFlags.ApplyThreshold
                     | Fsr3Upscaler.GenerateReactiveFlags.UseComponentsMax;
-                _context.GenerateReactiveMask(genDesc, _fsrCb);
+                _context.GenerateReactiveMask(_genDesc, _fsrCb);
 
-                var gId = new RenderTargetIdentifier(Fsr3ShaderIDs.UavAutoReactive);
-                desc.Reactive = new ResourceView(gId, RenderTextureSubElement.Default);
+                _desc.Reactive = new ResourceView(new RenderTargetIdentifier(Fsr3ShaderIDs.UavAutoReactive), RenderTextureSubElement.Default);
             }
-            _context.Dispatch(desc, _fsrCb);
+            _context.Dispatch(_desc, _fsrCb);
             if (_useReactive && _colorOpaque != null)
                 _fsrCb.ReleaseTemporaryRT(Fsr3ShaderIDs.UavAutoReactive);
             // After the dispatch, the camera target is bound again for the commands that follow.
