@@ -516,7 +516,7 @@ namespace OutwardFSR
                     // Without stabilization, depth is upscaled by a plain blit shifted by the
                     // jitter in UV units. For example, jx = 0.25 at w = 1280 gives an offset of
                     // about 0.000195.
-                    cb.Blit(_fsr4Depth, (RenderTargetIdentifier)_sceneDepthFull, Vector2.one, off);
+                    cb.Blit(_fsr4Depth, _sceneDepthFull, Vector2.one, off);
                 }
 
                 _postFx.DepthOverride = _sceneDepthFull;
